@@ -65,7 +65,7 @@ namespace GarmeVo
                     }
                     blOcrOk = textInTableOcr(image, ref ocrResult, ref errMsg);
                     string ocrMsg = errMsg;
-                    string ocrMemo = ocrResult == null ? "" : ocrResult.ToString();
+                    string ocrMemo = ocrResult == null ? "" : ocrResult.ToString().Replace("\"", "");
                     if (ocrMemo.Length > 200) ocrMemo = ocrMemo.Substring(0, 200);
                     string ocrResultStatus = blOcrOk ? "1" : "0";
                     ocrStatusUpdate(partnerId, partnerKey, sequenceNo, ocrResultStatus, ocrMemo, ref ocrMsg);
@@ -783,6 +783,7 @@ namespace GarmeVo
                                         break;
                                     }
                                 }
+                                if (blMallIdentified) break;
                             }
                         }
                         if (!blMallIdentified) continue;
@@ -807,6 +808,7 @@ namespace GarmeVo
                                         break;
                                     }
                                 }
+                                if (blShopIdentified) break;
                             }
                         }
                         if (!blShopIdentified) continue;
@@ -1094,6 +1096,7 @@ namespace GarmeVo
                                         break;
                                     }
                                 }
+                                if (blMallIdentified) break;
                             }
                         }
                         if (!blMallIdentified) continue;
@@ -1118,6 +1121,7 @@ namespace GarmeVo
                                         break;
                                     }
                                 }
+                                if (blShopIdentified) break;
                             }
                         }
                         if (!blShopIdentified) continue;

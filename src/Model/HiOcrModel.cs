@@ -216,4 +216,13 @@ namespace GarmeVo.Model
         /// </summary>
         public string code { get; set; }
     }
+    //阿里云OCR--------------------
+    public class aliOcrWord
+    {
+        public string word { get; set; }
+    }
+    public class aliOcrData
+    {
+        public aliOcrWord[] ret { get; set; }
+    }
 }
