@@ -36,7 +36,7 @@ namespace TengXunAI
                 {
                     api_data += kv.Key + "=" + WebUtility.UrlEncode(kv.Value) + "&";
                 }
-                string sign = BitConverter.ToString(MD5.HashData(Encoding.UTF8.GetBytes(api_data + "app_key=" + tengXunAppKey))).Replace("-", "");
+                string sign = Convert.ToHexString(MD5.HashData(Encoding.UTF8.GetBytes(api_data + "app_key=" + tengXunAppKey)));
                 api_data += "sign=" + sign;
                 using (WebClient wc = new WebClient())
                 {

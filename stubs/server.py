@@ -22,7 +22,8 @@ LOG_LOCK = threading.Lock()
 
 
 def ocr_lines(image):
-    """The image's lines as Tesseract reads them: text, score (0 to 1), [x1, y1, x2, y2], words."""
+    """The image's lines as Tesseract reads them: text, score (0 to 1), [x1, y1, x2, y2],
+    rect (left, top, width, height), words."""
     with tempfile.NamedTemporaryFile() as f:
         f.write(image)
         f.flush()
@@ -38,7 +39,7 @@ def ocr_lines(image):
     for words in lines.values():
         box = [min(w[0] for w in words), min(w[1] for w in words), max(w[2] for w in words), max(w[3] for w in words)]
         result.append({'text': ' '.join(w[5] for w in words), 'score': round(sum(w[4] for w in words) / len(words), 3),
-                       'position': box, 'words': words})
+                       'position': box, 'rect': (box[0], box[1], box[2] - box[0], box[3] - box[1]), 'words': words})
     return result
 
 
@@ -124,9 +125,8 @@ def tengxun(path, query, headers, body):
     signed = '&'.join(k + '=' + quote_plus(form[k]) for k in sorted(form) if k != 'sign')
     if hashlib.md5((signed + '&app_key=' + TENGXUN_APP_KEY).encode()).hexdigest().upper() != form.get('sign'):
         return {'ret': 1, 'msg': 'sign invalid', 'data': {}}
-    items = [{'itemstring': l['text'], 'itemcoord': [dict(zip(('x', 'y', 'width', 'height'), (
-              l['position'][0], l['position'][1], l['position'][2] - l['position'][0],
-              l['position'][3] - l['position'][1])))]} for l in ocr_lines(base64.b64decode(form['image']))]
+    items = [{'itemstring': l['text'], 'itemcoord': [dict(zip(('x', 'y', 'width', 'height'), l['rect']))]}
+             for l in ocr_lines(base64.b64decode(form['image']))]
     return {'ret': 0, 'msg': 'ok', 'data': {'angle': 0, 'item_list': items}}
 
 
@@ -134,9 +134,7 @@ def ali(path, query, headers, body):
     """Aliyun's general OCR: JSON {"image": base64, "configure": {...}}, header Authorization: APPCODE."""
     if not (headers.get('Authorization') or '').startswith('APPCODE '):
         return 403, 'Invalid AppCode'
-    ret = [{'word': l['text'], 'prob': l['score'], 'rect': dict(zip(('left', 'top', 'width', 'height'), (
-            l['position'][0], l['position'][1], l['position'][2] - l['position'][0],
-            l['position'][3] - l['position'][1]))) | {'angle': 0}}
+    ret = [{'word': l['text'], 'prob': l['score'], 'rect': dict(zip(('left', 'top', 'width', 'height'), l['rect']), angle=0)}
            for l in ocr_lines(base64.b64decode(json.loads(body)['image']))]
     return {'request_id': str(uuid.uuid4()), 'ret': ret, 'success': True}
 
