@@ -23,6 +23,8 @@ namespace GarmeVo
         private static string baiduOcrSecretKey = "YOUR_BAIDU_SECRET_KEY";
         private static string textInAppId = "YOUR_TEXTIN_APP_ID";
         private static string textInSecretCode = "YOUR_TEXTIN_SECRET_CODE";
+        [ThreadStatic] private static string textInCallAppId;       //本次调用用的TextIn账号，停车场用自己的账号
+        [ThreadStatic] private static string textInCallSecretCode;
         private static string fzApiHost = "https://ocr.receipt-platform.example/ocrapi"; 
         private static string fzApiAppId = "YOUR_API_APP_ID";
         private static string fzApiAppSecretKey = "YOUR_API_APP_SECRET";
@@ -50,6 +52,8 @@ namespace GarmeVo
             bool blOcrIdentifyOk = true;
             string sequenceNo = "";
             string templateId = "";
+            textInCallAppId = textInAppId;
+            textInCallSecretCode = textInSecretCode;
             if (!ocrAuthentication(partnerId, buildingId, storeCode, partnerKey, ocrType, ref sequenceNo, ref errMsg))
             {
                 return false;
@@ -60,8 +64,8 @@ namespace GarmeVo
                 {
                     if (partnerId == "0000000007") //停车场
                     {
-                        textInAppId = "YOUR_PARKING_TEXTIN_APP_ID";
-                        textInSecretCode = "YOUR_PARKING_TEXTIN_SECRET_CODE";
+                        textInCallAppId = "YOUR_PARKING_TEXTIN_APP_ID";
+                        textInCallSecretCode = "YOUR_PARKING_TEXTIN_SECRET_CODE";
                     }
                     blOcrOk = textInTableOcr(image, ref ocrResult, ref errMsg);
                     string ocrMsg = errMsg;
@@ -79,8 +83,8 @@ namespace GarmeVo
             {
                 if (partnerId == "0000000007") //停车场
                 {
-                    textInAppId = "YOUR_PARKING_TEXTIN_APP_ID";
-                    textInSecretCode = "YOUR_PARKING_TEXTIN_SECRET_CODE";
+                    textInCallAppId = "YOUR_PARKING_TEXTIN_APP_ID";
+                    textInCallSecretCode = "YOUR_PARKING_TEXTIN_SECRET_CODE";
                 }
                 blOcrOk = textInOcrIdentify(partnerId, partnerKey, buildingId, storeCode, ocrType, image, ref ocrResult, ref identifyResult, ref errMsg, ref blOcrIdentifyOk,ref templateId);
             }
@@ -88,7 +92,7 @@ namespace GarmeVo
             string ocrMemo1 = "{templateId:" + templateId + ",errMsg:" + errMsg.Replace("\r\n", " ").Replace("\"", "") + "}" + identifyResult.ToString().Replace("\r\n", " ").Replace("\"", "");
             string ocrResultStatus1 = blOcrOk & blOcrIdentifyOk ? "1" : "0";
             ocrStatusUpdate(partnerId, partnerKey, sequenceNo, ocrResultStatus1, ocrMemo1, ref ocrMsg1);
-            return true;
+            return blOcrOk & blOcrIdentifyOk;
         }
         /// <summary>
         /// 天若OCR文本表格提取
@@ -668,7 +672,8 @@ namespace GarmeVo
                             {
                                 try
                                 {
-                                    referenceValue = Convert.ToDateTime(referenceValue).AddHours(12).ToString("HH:mm:ss");
+                                    DateTime pmTime = Convert.ToDateTime(referenceValue);
+                                    referenceValue = pmTime.AddHours(pmTime.Hour < 12 ? 12 : 0).ToString("HH:mm:ss");
                                 }
                                 catch { }
                             }
@@ -687,7 +692,7 @@ namespace GarmeVo
                                 parameterName = "DocNo";
                                 break;
                         }
-                        result += ",\"" + parameterName + "\":\"" + referenceValue + "\"";
+                        result += ",\"" + parameterName + "\":" + JsonConvert.ToString(referenceValue);
                         //如果没有找到值，则认为结果不正确
                         if (string.IsNullOrEmpty(referenceValue)) blIdentifiedSuccess = false;
                     }
@@ -1011,7 +1016,7 @@ namespace GarmeVo
                             {
                                 referenceValue = localConfig.configList[k].parameters[i].defaultValue;
                             }
-                            result += ",\"" + localConfig.configList[k].parameters[i].parameterName + "\":\"" + referenceValue + "\"";
+                            result += ",\"" + localConfig.configList[k].parameters[i].parameterName + "\":" + JsonConvert.ToString(referenceValue);
                         }
                         result += ",\"isActive\":\"" + localConfig.configList[k].isActive + "\"";
                         break;
@@ -1324,7 +1329,7 @@ namespace GarmeVo
                             {
                                 referenceValue = localConfig.configList[k].parameters[i].defaultValue;
                             }
-                            result += ",\"" + localConfig.configList[k].parameters[i].parameterName + "\":\"" + referenceValue + "\"";
+                            result += ",\"" + localConfig.configList[k].parameters[i].parameterName + "\":" + JsonConvert.ToString(referenceValue);
                         }
                         result += ",\"isActive\":\"" + localConfig.configList[k].isActive + "\"";
                         break;
@@ -1665,7 +1670,7 @@ namespace GarmeVo
                         {
                             referenceValue = localConfig.configList[k].parameters[i].defaultValue;
                         }
-                        result += ",\"" + localConfig.configList[k].parameters[i].parameterName + "\":\"" + referenceValue + "\"";
+                        result += ",\"" + localConfig.configList[k].parameters[i].parameterName + "\":" + JsonConvert.ToString(referenceValue);
                     }
                     result += ",\"isActive\":\"" + localConfig.configList[k].isActive + "\"";
                     break;
@@ -1777,8 +1782,8 @@ namespace GarmeVo
             year = year.Replace("年", "").Replace(" ", "");
             if (year.Length == 2) year = "20" + year;
 
-            month = month.Replace("一", "1").Replace("二", "2").Replace("三", "3").Replace("四", "4").Replace("五", "5").Replace("六", "6")
-                .Replace("七", "7").Replace("八", "8").Replace("九", "9").Replace("十", "10").Replace("十一", "11").Replace("十二", "12");
+            month = month.Replace("十一", "11").Replace("十二", "12").Replace("一", "1").Replace("二", "2").Replace("三", "3").Replace("四", "4").Replace("五", "5").Replace("六", "6")
+                .Replace("七", "7").Replace("八", "8").Replace("九", "9").Replace("十", "10");
             month = month.Replace("月", "").Replace(" ", "");
             if (month.Length == 1) month = "0" + month;
 
@@ -1898,8 +1903,8 @@ namespace GarmeVo
                 {
                     try
                     {
-                        wc.Headers.Add("x-ti-app-id", textInAppId);
-                        wc.Headers.Add("x-ti-secret-code", textInSecretCode);
+                        wc.Headers.Add("x-ti-app-id", textInCallAppId);
+                        wc.Headers.Add("x-ti-secret-code", textInCallSecretCode);
                         byte[] respBuf = wc.UploadData(url, image);
                         string responseStr = System.Text.Encoding.UTF8.GetString(respBuf);
                         JObject result = JObject.Parse(responseStr);
@@ -1933,8 +1938,8 @@ namespace GarmeVo
                 {
                     try
                     {
-                        wc.Headers.Add("x-ti-app-id", textInAppId);
-                        wc.Headers.Add("x-ti-secret-code", textInSecretCode);
+                        wc.Headers.Add("x-ti-app-id", textInCallAppId);
+                        wc.Headers.Add("x-ti-secret-code", textInCallSecretCode);
                         byte[] respBuf = wc.UploadData(url, image);
                         string responseStr = System.Text.Encoding.UTF8.GetString(respBuf);
                         JObject result = JObject.Parse(responseStr);
@@ -1994,6 +1999,12 @@ namespace GarmeVo
                             {
                                 string l_errMsg = "";
                                 ocrConfig cdata = ocrTemplateList(partnerId, buildingId, storeCode, ocrKey, ocrType, ref l_errMsg);
+                                //读取失败不更新本地模板，返回错误，下次调用重新读取
+                                if (!string.IsNullOrEmpty(l_errMsg))
+                                {
+                                    errMsg = l_errMsg;
+                                    return false;
+                                }
                                 arrLocalOcrTemplate[idx].localConfig = cdata;
                                 arrLocalOcrTemplate[idx].localConfigLastUpdateTime = arrLocalOcrTemplate[idx].ocrTemplateLastModifyTime;
                                 //读取配置文件后修改配置读取时间
@@ -2038,11 +2049,12 @@ namespace GarmeVo
                 string callType = "OcrRequest";
                 string app_time = DateTime.Now.ToString("yyyyMMddHHmmss");
                 ocrStatus = "2"; //0成功 1失败 2失败数据已保存
-                string api_data = "app_id=" + fzApiAppId + "&app_secret=" + fzApiAppSecretKey + "&app_time=" + app_time + "&content="
-                                    + "{\"partnerId\":\"" + partnerId + "\",\"ocrKey\":\"" + ocrKey + "\",\"sequenceNo\":\"" + sequenceNo
+                string content = "{\"partnerId\":\"" + partnerId + "\",\"ocrKey\":\"" + ocrKey + "\",\"sequenceNo\":\"" + sequenceNo
                                     + "\",\"ocrStatus\":\"" + ocrStatus + "\",\"ocrErrMsg\":\"" + ocrErrMsg + "\"}";
-                string app_sign = md5(api_data);
-                api_data = api_data + "&app_sign=" + app_sign;
+                string api_data = "app_id=" + fzApiAppId + "&app_secret=" + fzApiAppSecretKey + "&app_time=" + app_time + "&content=";
+                string app_sign = md5(api_data + content);
+                //签名用原文，content在URL里要编码，否则&、#、+会截断或改掉内容
+                api_data = api_data + HttpUtility.UrlEncode(content) + "&app_sign=" + app_sign;
                 string apiResult = apiRequest(api_name, api_data);
                 if (!string.IsNullOrEmpty(apiResult))
                 {
@@ -2129,11 +2141,13 @@ namespace GarmeVo
             request.Method = "GET";
             request.ReadWriteTimeout = 5000;
             request.ContentType = "text/html;charset=UTF-8";
-            HttpWebResponse response = (HttpWebResponse)request.GetResponse();
-            Stream myResponseStream = response.GetResponseStream();
-            StreamReader myStreamReader = new StreamReader(myResponseStream, Encoding.GetEncoding("utf-8"));
-            string retString = myStreamReader.ReadToEnd();
-            return retString;
+            using (HttpWebResponse response = (HttpWebResponse)request.GetResponse())
+            using (Stream myResponseStream = response.GetResponseStream())
+            using (StreamReader myStreamReader = new StreamReader(myResponseStream, Encoding.GetEncoding("utf-8")))
+            {
+                string retString = myStreamReader.ReadToEnd();
+                return retString;
+            }
         }
         /// <summary>
         /// POST请求数据

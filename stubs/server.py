@@ -7,11 +7,12 @@ by host and path. The platform's partners and templates come from platform.json 
 the OCR is done for real by Debian's Tesseract on the image that came in.
 
 Usage: server.py DIR   (DIR holds cert.pem and key.pem; the port is written to DIR/port)
-Each request appends a line to the file named by STUB_LOG: its path and decoded content.
+Each request appends a line to the file named by STUB_LOG: its path, and the platform's decoded
+content and reply, or TextIn's x-ti-app-id.
 """
-import base64, hashlib, json, os, ssl, subprocess, sys, tempfile, threading, time, uuid
+import base64, hashlib, json, math, os, ssl, subprocess, sys, tempfile, threading, time, uuid
 from http.server import BaseHTTPRequestHandler, ThreadingHTTPServer
-from urllib.parse import parse_qs, quote_plus, unquote, urlsplit
+from urllib.parse import parse_qs, parse_qsl, quote_plus, urlsplit
 
 HERE = os.path.dirname(os.path.abspath(__file__))
 # the placeholder credentials that src/ is configured with
@@ -23,7 +24,7 @@ LOG_LOCK = threading.Lock()
 
 def ocr_lines(image):
     """The image's lines as Tesseract reads them: text, score (0 to 1), [x1, y1, x2, y2],
-    rect (left, top, width, height), words."""
+    rect (left, top, width, height), angle (degrees, first word's centre to last's), words."""
     with tempfile.NamedTemporaryFile() as f:
         f.write(image)
         f.flush()
@@ -38,8 +39,11 @@ def ocr_lines(image):
     result = []
     for words in lines.values():
         box = [min(w[0] for w in words), min(w[1] for w in words), max(w[2] for w in words), max(w[3] for w in words)]
+        first, last = words[0], words[-1]
+        angle = math.atan2(last[1] + last[3] - first[1] - first[3], max(last[0] + last[2] - first[0] - first[2], 1))
         result.append({'text': ' '.join(w[5] for w in words), 'score': round(sum(w[4] for w in words) / len(words), 3),
-                       'position': box, 'rect': (box[0], box[1], box[2] - box[0], box[3] - box[1]), 'words': words})
+                       'position': box, 'rect': (box[0], box[1], box[2] - box[0], box[3] - box[1]),
+                       'angle': round(math.degrees(angle), 2), 'words': words})
     return result
 
 
@@ -48,18 +52,18 @@ def envelope(data, msg='', success=True):
 
 
 def platform(path, query, headers, body):
-    """The receipt platform's GET api: query app_id, app_secret, app_time, content, app_sign."""
-    signed, _, sign = query.rpartition('&app_sign=')
-    signed = unquote(signed)
-    fields, _, content = signed.partition('&content=')
-    reply = platform_reply(path.rsplit('/', 1)[-1], signed, sign, fields, content)
-    log('%s %s -> %s %s' % (path, content, reply['success'], reply['msg']))
+    """The receipt platform's GET api: query app_id, app_secret, app_time, content, app_sign,
+    each URL-decoded; the sign is the MD5 of the first four as name=value joined by &."""
+    fields = dict(parse_qsl(query, keep_blank_values=True))
+    reply = platform_reply(path.rsplit('/', 1)[-1], fields)
+    log('%s %s -> %s %s' % (path, fields.get('content', ''), reply['success'], reply['msg']))
     return reply
 
 
-def platform_reply(name, signed, sign, fields, content):
-    fields = dict(f.partition('=')[::2] for f in fields.split('&'))
-    if hashlib.md5(signed.encode()).hexdigest().upper() != sign:
+def platform_reply(name, fields):
+    content = fields.get('content', '')
+    signed = '&'.join(k + '=' + fields.get(k, '') for k in ('app_id', 'app_secret', 'app_time', 'content'))
+    if hashlib.md5(signed.encode()).hexdigest().upper() != fields.get('app_sign'):
         return envelope(None, '签名错误', False)
     if fields.get('app_id') != API_APP_ID or fields.get('app_secret') != API_APP_SECRET:
         return envelope(None, '应用ID或应用密钥错误', False)
@@ -77,6 +81,8 @@ def platform_reply(name, signed, sign, fields, content):
         return envelope(True)
     template = next((t for t in conf['templates'] if t['buildingId'] == content.get('buildingId')
                      and t['ocrType'] == content.get('ocrType')), {})
+    if name == 'OcrPartnerTemplateList' and template.get('templateListError'):
+        return envelope(None, template['templateListError'], False)
     if name == 'OcrPartnerTemplateList':
         return envelope(template.get('ocrConfig') or {'partnerId': partner['partnerId'],
                         'buildingId': content.get('buildingId'), 'templateType': content.get('ocrType')})
@@ -88,8 +94,9 @@ def platform_reply(name, signed, sign, fields, content):
 
 def textin(path, query, headers, body):
     """TextIn's general text recognition: the body is the image."""
-    lines = [{'text': l['text'], 'score': l['score'], 'position': l['position']} for l in ocr_lines(body)]
-    return {'code': 200, 'message': 'success', 'result': {'lines': lines}}
+    lines = [{'text': l['text'], 'score': l['score'], 'position': l['position'], 'angle': l['angle']} for l in ocr_lines(body)]
+    image_angle = round(sum(l['angle'] for l in lines) / len(lines), 2) if lines else 0.0
+    return {'code': 200, 'message': 'success', 'result': {'image_angle': image_angle, 'lines': lines}}
 
 
 def textin_table(path, query, headers, body):
@@ -170,7 +177,7 @@ class Served(BaseHTTPRequestHandler):
             log(url.path + ' 404')
             return self.reply(404, b'not found', {})
         if route is not platform:
-            log(url.path)
+            log((url.path + ' ' + self.headers.get('x-ti-app-id', '')).strip())
         reply = route(url.path, url.query, self.headers, body)
         if isinstance(reply, tuple):
             return self.reply(reply[0], reply[1].encode(), {'X-Ca-Error-Message': reply[1]})

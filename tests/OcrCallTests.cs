@@ -28,7 +28,7 @@ namespace GarmeVo.Tests
         private static string[] stubLog(string api)
         {
             string log = Environment.GetEnvironmentVariable("STUB_LOG");
-            return File.Exists(log) ? File.ReadAllLines(log).Where(l => l.StartsWith("/ocrapi/api/Basics/" + api)).ToArray() : new string[0];
+            return File.Exists(log) ? File.ReadAllLines(log).Where(l => l.Split(' ')[0].EndsWith(api)).ToArray() : new string[0];
         }
 
         [Theory]
@@ -57,6 +57,11 @@ namespace GarmeVo.Tests
             Assert.Equal(new[] { "ITEM", "QTY", "PRICE", "TEA", "2", "10.00", "CAKE", "1", "25.50" },
                 ocrResult.SelectToken("result.tables[0].table_cells").Select(c => (string)c["text"]));
             Assert.EndsWith("-> True ", stubLog("OcrStatusUpdate").Skip(updates).Single());
+
+            //停车场用自己的TextIn账号，之后别的合作商用回默认账号
+            call("B001", "", "TABLE", "table.png", partnerId: "0000000007", partnerKey: "PARTNER-KEY-7");
+            call("B001", "", "TABLE", "table.png");
+            Assert.Equal(new[] { "YOUR_PARKING_TEXTIN_APP_ID", "YOUR_TEXTIN_APP_ID" }, stubLog("recognize/table").TakeLast(2).Select(l => l.Split(' ')[1]));
         }
 
         [Fact]
@@ -74,6 +79,12 @@ namespace GarmeVo.Tests
             call("B001", "", "RECEIPT", "receipt.png");
             Assert.Equal(fetched + 2, stubLog("OcrPartnerTemplateList").Length);
             Assert.Equal("S001", (string)identifyResult["StoreCode"]);
+
+            //模板读取失败: 返回失败和原因，下次调用重新读取
+            Assert.False(call("B005", "", "RECEIPT", "receipt.png"));
+            Assert.Equal("模板服务暂不可用", errMsg);
+            call("B005", "", "RECEIPT", "receipt.png");
+            Assert.Equal(fetched + 4, stubLog("OcrPartnerTemplateList").Length);
         }
 
         [Fact]
@@ -82,10 +93,10 @@ namespace GarmeVo.Tests
             Assert.False(call("B001", "", "RECEIPT", "receipt.png", partnerId: "0000000002", partnerKey: "PARTNER-KEY-2"));
             Assert.Equal("20", errMsg);
 
-            call("B004", "", "RECEIPT", "receipt.png");
+            Assert.False(call("B004", "", "RECEIPT", "receipt.png"));
             Assert.Equal("没有配置OCR模板", errMsg);
 
-            call("B001", "", "RECEIPT", "generic.png");
+            Assert.False(call("B001", "", "RECEIPT", "generic.png"));
             Assert.Equal("商场识别关键字不匹配或店铺识别关键字不匹配", errMsg);
             Assert.Empty(identifyResult);
         }
@@ -104,9 +115,12 @@ namespace GarmeVo.Tests
         [Fact]
         public void parameterRules()
         {
+            int updates = stubLog("OcrStatusUpdate").Length;
             call("B002", "", "RECEIPT", "rules.png");
-            Assert.Equal("{\"StoreCode\":\"S101\",\"StoreName\":\"Shoe Shop\",\"Amount\":\"88.50\",\"Counter\":\"C-042\",\"Member\":\"1\",\"Coupon\":\"0\",\"Level\":\"NORMAL\",\"isActive\":\"1\"}",
+            Assert.Equal("{\"StoreCode\":\"S101\",\"StoreName\":\"Shoes & Bags\",\"Amount\":\"88.50\",\"Counter\":\"C-042\",\"Member\":\"1\",\"Coupon\":\"0\",\"Level\":\"NORMAL\",\"isActive\":\"1\"}",
                 identifyResult.ToString(Formatting.None));
+            //店名里有&，状态更新也要被平台接受
+            Assert.EndsWith("-> True ", stubLog("OcrStatusUpdate").Skip(updates).Single());
         }
 
         /// <summary>

@@ -137,7 +137,7 @@ namespace GarmeVo.Model
         /// <summary>
         /// 文字框相对于方向矫正后图片的旋转角度。float32，旋转角度为[-30, 30]。
         /// </summary>
-        public int angle { get; set; }
+        public decimal angle { get; set; }
         /// <summary>
         /// 文字颜色与背景颜色属性。uint32，0：image_info不存在，暂不支持识别；1：深底浅字；2：浅底深字。
         /// </summary>
@@ -179,7 +179,7 @@ namespace GarmeVo.Model
         /// <summary>
         /// 文字框相对于原图的旋转角度。float32，旋转角度表示为[-90, 90]。
         /// </summary>
-        public int image_angle { get; set; }
+        public decimal image_angle { get; set; }
         /// <summary>
         /// 输入图像方向矫正后的图片宽度。int32。
         /// </summary>
