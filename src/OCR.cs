@@ -153,12 +153,12 @@ namespace GarmeVo
                 }
                 string result = "";
                 string newOcrResult = "";
-                textInOcrResult two = JsonConvert.DeserializeObject<textInOcrResult>(txtResult);
+                textInOcrResult textInResult = JsonConvert.DeserializeObject<textInOcrResult>(txtResult);
 
                 #region 拼凑识别内容到JSON文本
-                for (int i = 0; i < two.result.lines.Length; i++)
+                for (int i = 0; i < textInResult.result.lines.Length; i++)
                 {
-                    newOcrResult += "\"" + (i + 1).ToString() + "\":\"" + two.result.lines[i].text.Replace("\"", "") + "\",";
+                    newOcrResult += "\"" + (i + 1).ToString() + "\":\"" + textInResult.result.lines[i].text.Replace("\"", "") + "\",";
                 }
                 if (!string.IsNullOrEmpty(newOcrResult))
                 {
@@ -267,9 +267,9 @@ namespace GarmeVo
                         string[] referenceKey = localConfig.configList[k].parameters[i].referenceKey.Split(',');
                         for (int j1 = 0; j1 < referenceKey.Length; j1++)
                         {
-                            for (int j = 0; j < two.result.lines.Length; j++)
+                            for (int j = 0; j < textInResult.result.lines.Length; j++)
                             {
-                                string l_ocrLine = two.result.lines[j].text.Replace("\"", "");
+                                string l_ocrLine = textInResult.result.lines[j].text.Replace("\"", "");
                                 bool blFound = false;
                                 int idx = 0;
                                 blFind = false;
@@ -374,9 +374,9 @@ namespace GarmeVo
                                                 if (string.IsNullOrEmpty(referenceValue))
                                                 {
                                                     //从该字段后一行找内容
-                                                    if (j < two.result.lines.Length - 1)
+                                                    if (j < textInResult.result.lines.Length - 1)
                                                     {
-                                                        referenceValue = two.result.lines[j + 1].text;
+                                                        referenceValue = textInResult.result.lines[j + 1].text;
                                                     }
                                                 }
                                                 //2023-04-29 DOCNO特殊处理
@@ -401,9 +401,9 @@ namespace GarmeVo
                                                         }
                                                         catch
                                                         {
-                                                            if (j < two.result.lines.Length - 2)
+                                                            if (j < textInResult.result.lines.Length - 2)
                                                             {
-                                                                referenceValue = two.result.lines[j + 2].text;
+                                                                referenceValue = textInResult.result.lines[j + 2].text;
                                                             }
                                                         }
                                                         try
@@ -412,33 +412,33 @@ namespace GarmeVo
                                                         }
                                                         catch
                                                         {
-                                                            if (j < two.result.lines.Length - 3)
+                                                            if (j < textInResult.result.lines.Length - 3)
                                                             {
-                                                                referenceValue = two.result.lines[j + 3].text;
+                                                                referenceValue = textInResult.result.lines[j + 3].text;
                                                             }
                                                         }
                                                     }
                                                 }
                                                 break;
                                             case "1":
-                                                if (two.result.lines.Length > j + 1)
+                                                if (textInResult.result.lines.Length > j + 1)
                                                 {
-                                                    referenceValue = two.result.lines[j + 1].text;
+                                                    referenceValue = textInResult.result.lines[j + 1].text;
                                                 }
                                                 break;
                                             case "-1":
                                                 if (j > 0)
                                                 {
-                                                    referenceValue = two.result.lines[j - 1].text;
+                                                    referenceValue = textInResult.result.lines[j - 1].text;
                                                 }
                                                 break;
                                             default:
                                                 try
                                                 {
                                                     int jj = Int32.Parse(localConfig.configList[k].parameters[i].valuePosition);
-                                                    if (j + jj >= 0 && j + jj < two.result.lines.Length)
+                                                    if (j + jj >= 0 && j + jj < textInResult.result.lines.Length)
                                                     {
-                                                        referenceValue = two.result.lines[j + jj].text;
+                                                        referenceValue = textInResult.result.lines[j + jj].text;
                                                     }
                                                 }
                                                 catch { }
@@ -1135,11 +1135,11 @@ namespace GarmeVo
                         result += ",\"StoreName\":\"" + localConfig.configList[k].storeName + "\"";
                         //获取参考对象，从参考对象中取值，先找到值的位置，如果参考对象就是属性名称，取下一行（应该可配置），
                         //否则取到对应的值，进行类型转换和格式化（时间），组特需属性的XML进行返回
-                        TengXunAI.tengXunOcrRtnData txtResult_1 = JsonConvert.DeserializeObject<TengXunAI.tengXunOcrRtnData>(txtResult);
+                        TengXunAI.tengXunOcrRtnData tengXunResult = JsonConvert.DeserializeObject<TengXunAI.tengXunOcrRtnData>(txtResult);
                         for (int i = 0; i < localConfig.configList[k].parameters.Length; i++)
                         {
                             string referenceValue = "";
-                            for (int j = 0; j < txtResult_1.data.item_list.Length; j++)
+                            for (int j = 0; j < tengXunResult.data.item_list.Length; j++)
                             {
                                 bool blFind = false;
                                 string[] referenceKey = localConfig.configList[k].parameters[i].referenceKey.Split(',');
@@ -1150,14 +1150,14 @@ namespace GarmeVo
                                     //匹配模式 为01则模糊匹配，为02则精确匹配
                                     if (localConfig.configList[k].parameters[i].referenceMode == "02")
                                     {
-                                        blFound = txtResult_1.data.item_list[j].itemstring.ToUpper() == referenceKey[j1].ToUpper();
+                                        blFound = tengXunResult.data.item_list[j].itemstring.ToUpper() == referenceKey[j1].ToUpper();
                                     }
                                     else
                                     {
-                                        blFound = txtResult_1.data.item_list[j].itemstring.ToUpper().IndexOf(referenceKey[j1].ToUpper()) >= 0;
+                                        blFound = tengXunResult.data.item_list[j].itemstring.ToUpper().IndexOf(referenceKey[j1].ToUpper()) >= 0;
                                         if (blFound)
                                         {
-                                            idx = txtResult_1.data.item_list[j].itemstring.ToUpper().IndexOf(referenceKey[j1].ToUpper()) + referenceKey[j1].Length;
+                                            idx = tengXunResult.data.item_list[j].itemstring.ToUpper().IndexOf(referenceKey[j1].ToUpper()) + referenceKey[j1].Length;
                                         }
                                     }
                                     //找到在这一行是从哪离开始
@@ -1168,20 +1168,20 @@ namespace GarmeVo
                                             case "0":
                                                 if (idx > 0)
                                                 {
-                                                    referenceValue = txtResult_1.data.item_list[j].itemstring.Substring(idx);
+                                                    referenceValue = tengXunResult.data.item_list[j].itemstring.Substring(idx);
                                                 }
                                                 else
                                                 {
-                                                    referenceValue = txtResult_1.data.item_list[j].itemstring.Replace(referenceKey[j1], "");
+                                                    referenceValue = tengXunResult.data.item_list[j].itemstring.Replace(referenceKey[j1], "");
                                                 }
                                                 break;
                                             default:
                                                 try
                                                 {
                                                     int jj = Int32.Parse(localConfig.configList[k].parameters[i].valuePosition);
-                                                    if (j + jj >= 0 && j + jj < txtResult_1.data.item_list.Length)
+                                                    if (j + jj >= 0 && j + jj < tengXunResult.data.item_list.Length)
                                                     {
-                                                        referenceValue = txtResult_1.data.item_list[j + jj].itemstring;
+                                                        referenceValue = tengXunResult.data.item_list[j + jj].itemstring;
                                                     }
                                                 }
                                                 catch { }
@@ -1456,11 +1456,11 @@ namespace GarmeVo
                     result += ",\"StoreName\":\"" + localConfig.configList[k].storeName + "\"";
                     //获取参考对象，从参考对象中取值，先找到值的位置，如果参考对象就是属性名称，取下一行（应该可配置），
                     //否则取到对应的值，进行类型转换和格式化（时间），组特需属性的XML进行返回
-                    baiduOcrResult two = JsonConvert.DeserializeObject<baiduOcrResult>(txtResult);
+                    baiduOcrResult baiduResult = JsonConvert.DeserializeObject<baiduOcrResult>(txtResult);
                     for (int i = 0; i < localConfig.configList[k].parameters.Length; i++)
                     {
                         string referenceValue = "";
-                        for (int j = 0; j < two.words_result.Length; j++)
+                        for (int j = 0; j < baiduResult.words_result.Length; j++)
                         {
                             bool blFind = false;
                             string[] referenceKey = localConfig.configList[k].parameters[i].referenceKey.Split(',');
@@ -1471,14 +1471,14 @@ namespace GarmeVo
                                 //匹配模式 为01则模糊匹配，为02则精确匹配
                                 if (localConfig.configList[k].parameters[i].referenceMode == "02")
                                 {
-                                    blFound = two.words_result[j].words.ToUpper() == referenceKey[j1].ToUpper();
+                                    blFound = baiduResult.words_result[j].words.ToUpper() == referenceKey[j1].ToUpper();
                                 }
                                 else
                                 {
-                                    blFound = two.words_result[j].words.ToUpper().IndexOf(referenceKey[j1].ToUpper()) >= 0;
+                                    blFound = baiduResult.words_result[j].words.ToUpper().IndexOf(referenceKey[j1].ToUpper()) >= 0;
                                     if (blFound)
                                     {
-                                        idx = two.words_result[j].words.ToUpper().IndexOf(referenceKey[j1].ToUpper()) + referenceKey[j1].Length;
+                                        idx = baiduResult.words_result[j].words.ToUpper().IndexOf(referenceKey[j1].ToUpper()) + referenceKey[j1].Length;
                                     }
                                 }
                                 //找到在这一行是从哪离开始
@@ -1489,40 +1489,40 @@ namespace GarmeVo
                                         case "0":
                                             if (idx > 0)
                                             {
-                                                referenceValue = two.words_result[j].words.Substring(idx);
+                                                referenceValue = baiduResult.words_result[j].words.Substring(idx);
                                             }
                                             else
                                             {
-                                                referenceValue = two.words_result[j].words.Replace(referenceKey[j1], "");
+                                                referenceValue = baiduResult.words_result[j].words.Replace(referenceKey[j1], "");
                                             }
                                             if (string.IsNullOrEmpty(referenceValue))
                                             {
                                                 //从该字段后一行找内容
-                                                if (j < two.words_result.Length - 1)
+                                                if (j < baiduResult.words_result.Length - 1)
                                                 {
-                                                    referenceValue = two.words_result[j + 1].words;
+                                                    referenceValue = baiduResult.words_result[j + 1].words;
                                                 }
                                             }
                                             break;
                                         case "1":
-                                            if (two.words_result.Length > j + 1)
+                                            if (baiduResult.words_result.Length > j + 1)
                                             {
-                                                referenceValue = two.words_result[j + 1].words;
+                                                referenceValue = baiduResult.words_result[j + 1].words;
                                             }
                                             break;
                                         case "-1":
                                             if (j > 0)
                                             {
-                                                referenceValue = two.words_result[j - 1].words;
+                                                referenceValue = baiduResult.words_result[j - 1].words;
                                             }
                                             break;
                                         default:
                                             try
                                             {
                                                 int jj = Int32.Parse(localConfig.configList[k].parameters[i].valuePosition);
-                                                if (j + jj >= 0 && j + jj < two.words_result.Length)
+                                                if (j + jj >= 0 && j + jj < baiduResult.words_result.Length)
                                                 {
-                                                    referenceValue = two.words_result[j + jj].words;
+                                                    referenceValue = baiduResult.words_result[j + jj].words;
                                                 }
                                             }
                                             catch { }
