@@ -1879,8 +1879,7 @@ namespace GarmeVo
                     { "detect_direction", "true" },
                     { "probability", "true" }
                 };
-                JObject result = client.AccurateBasic(image, options);
-                return result;
+                return client.AccurateBasic(image, options);
             }
             catch (Exception ex)
             {
@@ -1907,8 +1906,7 @@ namespace GarmeVo
                         wc.Headers.Add("x-ti-secret-code", textInCallSecretCode);
                         byte[] respBuf = wc.UploadData(url, image);
                         string responseStr = System.Text.Encoding.UTF8.GetString(respBuf);
-                        JObject result = JObject.Parse(responseStr);
-                        return result;
+                        return JObject.Parse(responseStr);
                     }
                     catch (Exception ex)
                     {
@@ -1942,8 +1940,7 @@ namespace GarmeVo
                         wc.Headers.Add("x-ti-secret-code", textInCallSecretCode);
                         byte[] respBuf = wc.UploadData(url, image);
                         string responseStr = System.Text.Encoding.UTF8.GetString(respBuf);
-                        JObject result = JObject.Parse(responseStr);
-                        return result;
+                        return JObject.Parse(responseStr);
                     }
                     catch (Exception ex)
                     {
@@ -2123,8 +2120,7 @@ namespace GarmeVo
             using (MD5 md5 = MD5.Create())
             {
                 byte[] s = md5.ComputeHash(Encoding.UTF8.GetBytes(str));
-                string hex = BitConverter.ToString(s);
-                cl = hex.Replace("-", "");
+                cl = BitConverter.ToString(s).Replace("-", "");
             }
             return cl;
         }
@@ -2145,8 +2141,7 @@ namespace GarmeVo
             using (Stream myResponseStream = response.GetResponseStream())
             using (StreamReader myStreamReader = new StreamReader(myResponseStream, Encoding.GetEncoding("utf-8")))
             {
-                string retString = myStreamReader.ReadToEnd();
-                return retString;
+                return myStreamReader.ReadToEnd();
             }
         }
         /// <summary>
@@ -2237,8 +2232,7 @@ namespace GarmeVo
                 }
                 if (arrLocalOcrTemplate[k].buildingId == buildingId && arrLocalOcrTemplate[k].ocrType == ocrType)
                 {
-                    i = k;
-                    return i;
+                    return k;
                 }
             }
             arrLocalOcrTemplate[i].buildingId = buildingId;
